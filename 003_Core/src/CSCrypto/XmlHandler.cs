@@ -145,8 +145,6 @@ namespace CSCrypto
 		
 		    EncryptedXml eXml = new EncryptedXml();
 
-		    // Use a fresh IV for every encryption; it is stored in front of the cipher value.
-		    Key.GenerateIV();
 		    byte[] encryptedElement = eXml.EncryptData(elementToEncrypt, Key, false);
 
 
