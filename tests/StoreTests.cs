@@ -16,6 +16,13 @@ namespace Tests
 	{
 		const string password = "test password";
 
+		static StoreTests()
+		{
+			// Mono 6.8 can abort at exit when the runner starts its first timer while the process
+			// shuts down; starting the timer thread here keeps that from happening.
+			System.Threading.Tasks.Task.Delay(1).Wait();
+		}
+
 		public StoreTests()
 		{
 			XmlHandler.initKey(password);
@@ -35,6 +42,12 @@ namespace Tests
 
 			XmlHandler.initKey("another password");
 			Assert.Empty(Task.retrieveAllTasks());
+			// A read that fails to load the store must not leave the shared lock held.
+			Assert.ThrowsAny<Exception>(() => task.getElement(Task.GetElement.name));
+			Assert.ThrowsAny<Exception>(() => new SubTask(task.getID(), 1).getElement(SubTask.SubTaskGetElement.name));
+			Assert.ThrowsAny<Exception>(() => new Contact(task.getID(), 1).getElement(Contact.ContactGetElement.name));
+			Assert.ThrowsAny<Exception>(() => new Reference(task.getID(), 1).getElement(Reference.ReferenceGetElement.name));
+			Assert.True(System.Threading.Tasks.Task.Run(() => Task.retrieveAllTasks()).Wait(5000));
 
 			XmlHandler.initKey(password);
 			Assert.Equal("Water the plants", new Task(task.getID()).getElement(Task.GetElement.name));

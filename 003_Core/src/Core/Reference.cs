@@ -187,11 +187,18 @@ namespace Core
                     break;
             }
             mtx.WaitOne(); //lock the memory
-            XmlDocument doc = XmlHandler.loadEncryptedXml(path);
-            XPathNavigator navigator = doc.CreateNavigator();
-            XPathExpression expression = navigator.Compile("/tasks/task[id=" + task_id + "]/references/reference[referenceid=" + referenceId + "]/" + exprElementName);
-            XPathNodeIterator find = navigator.Select(expression);
-            mtx.ReleaseMutex(); //unlock the memory
+            XPathNodeIterator find;
+            try
+            {
+                XmlDocument doc = XmlHandler.loadEncryptedXml(path);
+                XPathNavigator navigator = doc.CreateNavigator();
+                XPathExpression expression = navigator.Compile("/tasks/task[id=" + task_id + "]/references/reference[referenceid=" + referenceId + "]/" + exprElementName);
+                find = navigator.Select(expression);
+            }
+            finally
+            {
+                mtx.ReleaseMutex(); //unlock the memory
+            }
             while (find.MoveNext())
             {
                 return find.Current.Value;

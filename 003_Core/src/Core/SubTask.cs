@@ -199,14 +199,20 @@ namespace Core
 				case SubTaskGetElement.progress: 	node = "subtaskprogress"; break;
 			}
 			
-			// This mutex wait has no try/finally; a load failure leaves it held.
 			mtx.WaitOne();
-			XmlDocument doc = XmlHandler.loadEncryptedXml(path);
+			XPathNodeIterator iterator;
+			try
+			{
+				XmlDocument doc = XmlHandler.loadEncryptedXml(path);
 
-			XPathNavigator nav = doc.CreateNavigator();
-			XPathExpression expr = nav.Compile("/tasks/task[id=" + task_id + "]/subtasks/subtask[subtaskid=" + sub_task_id + "]/" + node);
-			XPathNodeIterator iterator = nav.Select(expr);
-			mtx.ReleaseMutex();
+				XPathNavigator nav = doc.CreateNavigator();
+				XPathExpression expr = nav.Compile("/tasks/task[id=" + task_id + "]/subtasks/subtask[subtaskid=" + sub_task_id + "]/" + node);
+				iterator = nav.Select(expr);
+			}
+			finally
+			{
+				mtx.ReleaseMutex();
+			}
 			// The loop returns on its first match, so it acts as a single check; with no match it
 			// falls through to the throw.
 			while (iterator.MoveNext()) 

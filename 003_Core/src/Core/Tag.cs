@@ -67,15 +67,20 @@ namespace Core
 				XPathNodeIterator iterator = nav.Select("/tags/tag[.=" + toXPathLiteral(tag) + "]");
 			
 				XmlElement xmlRoot = doc.DocumentElement;
+				// Removing the node the iterator stands on ends its walk, so the nodes are collected
+				// first and removed after it.
+				ArrayList nodesToRemove = new ArrayList();
 			
 				while (iterator.MoveNext())
 				{
 					if (iterator.Current is IHasXmlNode)
 					{
 						XmlNode nodeToRemove = ((IHasXmlNode)iterator.Current).GetNode();
-						xmlRoot.RemoveChild(nodeToRemove);
+						nodesToRemove.Add(nodeToRemove);
 					}
 				}
+				foreach (XmlNode nodeToRemove in nodesToRemove)
+					xmlRoot.RemoveChild(nodeToRemove);
 
 				XmlHandler.saveEncryptedXml(doc, tagsPath);
 			}

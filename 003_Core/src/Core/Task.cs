@@ -229,17 +229,22 @@ namespace Core
 				case GetElement.reminders: 	node = "reminders"; break;
 			}
 			
-			// Unlike the other members there is no try/finally here, so if loading throws, the
-			// mutex is never released.
 			mtx.WaitOne();
-			XmlDocument doc = XmlHandler.loadEncryptedXml(path);
+			XPathNodeIterator iterator;
+			try
+			{
+				XmlDocument doc = XmlHandler.loadEncryptedXml(path);
 
-			XPathNavigator nav = doc.CreateNavigator();
-			XPathExpression expr = nav.Compile("/tasks/task[id=" + id + "]/" + node);
-			XPathNodeIterator iterator = nav.Select(expr);
-			// The iterator only walks the already loaded in-memory document, so releasing the
-			// mutex before reading it is enough.
-			mtx.ReleaseMutex();
+				XPathNavigator nav = doc.CreateNavigator();
+				XPathExpression expr = nav.Compile("/tasks/task[id=" + id + "]/" + node);
+				iterator = nav.Select(expr);
+			}
+			finally
+			{
+				// The iterator only walks the already loaded in-memory document, so releasing the
+				// mutex before reading it is enough.
+				mtx.ReleaseMutex();
+			}
 			if (iterator.MoveNext()) 
 			{
 				return iterator.Current.Value;
