@@ -21,7 +21,6 @@ namespace CSCrypto
 		{
 			key = new RijndaelManaged();
 			byte[] hash = null;
-			key = new RijndaelManaged();
 			using(MemoryStream memoryStream = new MemoryStream())
 			{
 				using (StreamWriter streamWriter = new StreamWriter(memoryStream))
@@ -37,13 +36,13 @@ namespace CSCrypto
 				
 			}
 			key.IV = hash;
-			byte[] blip = new byte[32];
+			byte[] keyBytes = new byte[key.Key.Length];
 			for (int i = 0; i < key.Key.Length; i+=2)
 			{
-				blip[i] = hash[i / 2];
-				blip[i + 1] = 0;
+				keyBytes[i] = hash[i / 2];
+				keyBytes[i + 1] = 0;
 			}
-			key.Key = blip;
+			key.Key = keyBytes;
 			Core.Tag.initTags();
 			Core.Task.initTasks();
 		}
