@@ -53,9 +53,7 @@ namespace Core
 					if (nodeValue > max)
 						max = nodeValue;
 				}
-				int current_id = max + 1;
-
-				sub_task_id = current_id;
+				sub_task_id = max + 1;
 				// Runs under the mutex taken above, so the scan and the append see the same file.
 				createXmlContent();
 			}
@@ -90,30 +88,30 @@ namespace Core
 				    if (iterator.Current is IHasXmlNode)
 				        xmlRoot = ((IHasXmlNode)iterator.Current).GetNode();
 
-				XmlNode xmlNode1 = doc.CreateNode(XmlNodeType.Element, "subtask", "");
-					XmlNode xmlNode2 = doc.CreateNode(XmlNodeType.Element, "subtaskid", "");
-					xmlNode2.InnerText = sub_task_id.ToString();
-					xmlNode1.AppendChild(xmlNode2);
-					XmlNode xmlNode3 = doc.CreateNode(XmlNodeType.Element, "subtaskname", "");
-					xmlNode3.InnerText = "";
-					xmlNode1.AppendChild(xmlNode3);
-					XmlNode xmlNode4 = doc.CreateNode(XmlNodeType.Element, "subtaskpriority", "");
-					xmlNode4.InnerText = "Normal";
-					xmlNode1.AppendChild(xmlNode4);
-					XmlNode xmlNode5 = doc.CreateNode(XmlNodeType.Element, "subtaskstatus", "");
-					xmlNode5.InnerText = "Pending";
-					xmlNode1.AppendChild(xmlNode5);
-					XmlNode xmlNode6 = doc.CreateNode(XmlNodeType.Element, "subtaskstartDate", "");
-					xmlNode6.InnerText = "";
-					xmlNode1.AppendChild(xmlNode6);
-					XmlNode xmlNode7 = doc.CreateNode(XmlNodeType.Element, "subtaskdueDate", "");
-					xmlNode7.InnerText = "";
-					xmlNode1.AppendChild(xmlNode7);
-					XmlNode xmlNode8 = doc.CreateNode(XmlNodeType.Element, "subtaskprogress", "");
-					xmlNode8.InnerText = "0";
-					xmlNode1.AppendChild(xmlNode8);
+				XmlNode subtaskNode = doc.CreateNode(XmlNodeType.Element, "subtask", "");
+					XmlNode idNode = doc.CreateNode(XmlNodeType.Element, "subtaskid", "");
+					idNode.InnerText = sub_task_id.ToString();
+					subtaskNode.AppendChild(idNode);
+					XmlNode nameNode = doc.CreateNode(XmlNodeType.Element, "subtaskname", "");
+					nameNode.InnerText = "";
+					subtaskNode.AppendChild(nameNode);
+					XmlNode priorityNode = doc.CreateNode(XmlNodeType.Element, "subtaskpriority", "");
+					priorityNode.InnerText = "Normal";
+					subtaskNode.AppendChild(priorityNode);
+					XmlNode statusNode = doc.CreateNode(XmlNodeType.Element, "subtaskstatus", "");
+					statusNode.InnerText = "Pending";
+					subtaskNode.AppendChild(statusNode);
+					XmlNode startDateNode = doc.CreateNode(XmlNodeType.Element, "subtaskstartDate", "");
+					startDateNode.InnerText = "";
+					subtaskNode.AppendChild(startDateNode);
+					XmlNode dueDateNode = doc.CreateNode(XmlNodeType.Element, "subtaskdueDate", "");
+					dueDateNode.InnerText = "";
+					subtaskNode.AppendChild(dueDateNode);
+					XmlNode progressNode = doc.CreateNode(XmlNodeType.Element, "subtaskprogress", "");
+					progressNode.InnerText = "0";
+					subtaskNode.AppendChild(progressNode);
 				if (xmlRoot != null)
-					xmlRoot.AppendChild(xmlNode1);
+					xmlRoot.AppendChild(subtaskNode);
 				XmlHandler.saveEncryptedXml(doc, path);
 			}
 			catch(Exception e)
@@ -161,9 +159,9 @@ namespace Core
 					case SubTaskSetElement.progress: 	node = "subtaskprogress"; break;
 				}
 
-				foreach (XPathNavigator node1 in nav.Select("/tasks/task[id=" + task_id + "]/subtasks/subtask[subtaskid=" + sub_task_id + "]/" + node))
+				foreach (XPathNavigator match in nav.Select("/tasks/task[id=" + task_id + "]/subtasks/subtask[subtaskid=" + sub_task_id + "]/" + node))
 				{
-					node1.SetValue(value);
+					match.SetValue(value);
 				}
 
 				XmlHandler.saveEncryptedXml(doc, path);

@@ -58,9 +58,7 @@ namespace Core
 					if (nodeValue > max)
 						max = nodeValue;
 				}
-				int current_id = max + 1;
-
-				id = current_id;
+				id = max + 1;
 				// Called while the mutex is still held, so the id cannot be taken by another
 				// writer between the scan and the append.
 				createXmlContent();
@@ -88,49 +86,49 @@ namespace Core
 			{
 				XmlDocument doc = XmlHandler.loadEncryptedXml(path);
 				XmlElement xmlRoot = doc.DocumentElement;
-				XmlNode xmlNode1 = doc.CreateNode(XmlNodeType.Element, "task", "");
-					XmlNode xmlNode2 = doc.CreateNode(XmlNodeType.Element, "id", "");
-					xmlNode2.InnerText = id.ToString();
-					xmlNode1.AppendChild(xmlNode2);
-					XmlNode xmlNode3 = doc.CreateNode(XmlNodeType.Element, "name", "");
-					xmlNode3.InnerText = "";
-					xmlNode1.AppendChild(xmlNode3);
-					XmlNode xmlNode4 = doc.CreateNode(XmlNodeType.Element, "priority", "");
-					xmlNode4.InnerText = "Normal";
-					xmlNode1.AppendChild(xmlNode4);
-					XmlNode xmlNode5 = doc.CreateNode(XmlNodeType.Element, "status", "");
-					xmlNode5.InnerText = "Pending";
-					xmlNode1.AppendChild(xmlNode5);
-					XmlNode xmlNode6 = doc.CreateNode(XmlNodeType.Element, "startDate", "");
-					xmlNode6.InnerText = "";
-					xmlNode1.AppendChild(xmlNode6);
-					XmlNode xmlNode7 = doc.CreateNode(XmlNodeType.Element, "dueDate", "");
-					xmlNode7.InnerText = "";
-					xmlNode1.AppendChild(xmlNode7);
-					XmlNode xmlNode8 = doc.CreateNode(XmlNodeType.Element, "progress", "");
-					xmlNode8.InnerText = "0";
-					xmlNode1.AppendChild(xmlNode8);
-					XmlNode xmlNode9 = doc.CreateNode(XmlNodeType.Element, "tags", "");
-					xmlNode9.InnerText = "";
-					xmlNode1.AppendChild(xmlNode9);
-					XmlNode xmlNode10 = doc.CreateNode(XmlNodeType.Element, "subtasks", "");
-					xmlNode10.InnerText = "";
-					xmlNode1.AppendChild(xmlNode10);
-					XmlNode xmlNode11 = doc.CreateNode(XmlNodeType.Element, "notes", "");
-					xmlNode11.InnerText = "";
-					xmlNode1.AppendChild(xmlNode11);
-					XmlNode xmlNode12 = doc.CreateNode(XmlNodeType.Element, "references", "");
-					xmlNode12.InnerText = "";
-					xmlNode1.AppendChild(xmlNode12);
-					XmlNode xmlNode13 = doc.CreateNode(XmlNodeType.Element, "contacts", "");
-					xmlNode13.InnerText = "";
-					xmlNode1.AppendChild(xmlNode13);
-					XmlNode xmlNode14 = doc.CreateNode(XmlNodeType.Element, "reminders", "");
+				XmlNode taskNode = doc.CreateNode(XmlNodeType.Element, "task", "");
+					XmlNode idNode = doc.CreateNode(XmlNodeType.Element, "id", "");
+					idNode.InnerText = id.ToString();
+					taskNode.AppendChild(idNode);
+					XmlNode nameNode = doc.CreateNode(XmlNodeType.Element, "name", "");
+					nameNode.InnerText = "";
+					taskNode.AppendChild(nameNode);
+					XmlNode priorityNode = doc.CreateNode(XmlNodeType.Element, "priority", "");
+					priorityNode.InnerText = "Normal";
+					taskNode.AppendChild(priorityNode);
+					XmlNode statusNode = doc.CreateNode(XmlNodeType.Element, "status", "");
+					statusNode.InnerText = "Pending";
+					taskNode.AppendChild(statusNode);
+					XmlNode startDateNode = doc.CreateNode(XmlNodeType.Element, "startDate", "");
+					startDateNode.InnerText = "";
+					taskNode.AppendChild(startDateNode);
+					XmlNode dueDateNode = doc.CreateNode(XmlNodeType.Element, "dueDate", "");
+					dueDateNode.InnerText = "";
+					taskNode.AppendChild(dueDateNode);
+					XmlNode progressNode = doc.CreateNode(XmlNodeType.Element, "progress", "");
+					progressNode.InnerText = "0";
+					taskNode.AppendChild(progressNode);
+					XmlNode tagsNode = doc.CreateNode(XmlNodeType.Element, "tags", "");
+					tagsNode.InnerText = "";
+					taskNode.AppendChild(tagsNode);
+					XmlNode subtasksNode = doc.CreateNode(XmlNodeType.Element, "subtasks", "");
+					subtasksNode.InnerText = "";
+					taskNode.AppendChild(subtasksNode);
+					XmlNode notesNode = doc.CreateNode(XmlNodeType.Element, "notes", "");
+					notesNode.InnerText = "";
+					taskNode.AppendChild(notesNode);
+					XmlNode referencesNode = doc.CreateNode(XmlNodeType.Element, "references", "");
+					referencesNode.InnerText = "";
+					taskNode.AppendChild(referencesNode);
+					XmlNode contactsNode = doc.CreateNode(XmlNodeType.Element, "contacts", "");
+					contactsNode.InnerText = "";
+					taskNode.AppendChild(contactsNode);
+					XmlNode remindersNode = doc.CreateNode(XmlNodeType.Element, "reminders", "");
 					// New tasks start with a ten-character reminders flag string of all ones.
-					xmlNode14.InnerText = "1111111111";
-					xmlNode1.AppendChild(xmlNode14);
+					remindersNode.InnerText = "1111111111";
+					taskNode.AppendChild(remindersNode);
 				// The new task is appended last, so document order is creation order.
-				xmlRoot.AppendChild(xmlNode1);
+				xmlRoot.AppendChild(taskNode);
 				XmlHandler.saveEncryptedXml(doc, path);
 			}
 			catch(Exception e)
@@ -185,9 +183,9 @@ namespace Core
 
 				// Sets every matching element; if duplicate ids exist, all of them change
 				// together.
-				foreach (XPathNavigator node1 in nav.Select("/tasks/task[id=" + id + "]/" + node))
+				foreach (XPathNavigator match in nav.Select("/tasks/task[id=" + id + "]/" + node))
 				{
-					node1.SetValue(value);
+					match.SetValue(value);
 				}
 
 				// The whole file is re-encrypted and rewritten on each single-field change.
