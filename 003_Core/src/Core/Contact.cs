@@ -36,18 +36,17 @@ namespace Core {
                 XPathNavigator navigator = doc.CreateNavigator();
                 XPathExpression expression = navigator.Compile("/tasks/task[id="+ task_id + "]/contacts/contact/contactid");
                 XPathNodeIterator iterator = navigator.Select(expression);
-                int lastReferenceId = 0;
+                int lastContactId = 0;
                 int current;
                 while (iterator.MoveNext())
                 {
                     current = int.Parse(iterator.Current.Value);
-                    if (current > lastReferenceId)
+                    if (current > lastContactId)
                     {
-                        lastReferenceId = current;
+                        lastContactId = current;
                     }
                 }
-                int nextReferenceId = lastReferenceId + 1;
-                contactId = nextReferenceId;
+                contactId = lastContactId + 1;
 
                 createXmlContent();
             }
@@ -270,7 +269,6 @@ namespace Core {
                 XPathNavigator nav = doc.CreateNavigator();
                 XPathNodeIterator contacts = nav.Select("/tasks/task[id=" + task_id + "]/contacts/contact/contactid");
 
-                XmlNode tasks = doc.DocumentElement;
                 while (contacts.MoveNext())
                 {
                     int current_contact_id = int.Parse(contacts.Current.Value);

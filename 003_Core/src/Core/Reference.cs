@@ -47,8 +47,7 @@ namespace Core
                         lastReferenceId = current;
                     }
                 }
-                int nextReferenceId = lastReferenceId + 1;
-                referenceId = nextReferenceId;
+                referenceId = lastReferenceId + 1;
 
                 createXmlContent();
             }
@@ -259,7 +258,6 @@ namespace Core
                 XPathNavigator nav = doc.CreateNavigator();
                 XPathNodeIterator references = nav.Select("/tasks/task[id=" + task_id + "]/references/reference/referenceid");
 
-                XmlNode tasks = doc.DocumentElement;
                 while (references.MoveNext())
                 {
                     int current_reference_id = int.Parse(references.Current.Value);
