@@ -31,10 +31,10 @@ namespace taskManDLL
             try
             {
                 XmlDocument document = new XmlDocument();
-                XmlNode root = (XmlNode)document.CreateNode(XmlNodeType.Element, "allsettings", "");
+                XmlNode root = document.CreateNode(XmlNodeType.Element, "allsettings", "");
                 document.AppendChild(root);
 
-                XmlNode checkforupgradesnode = (XmlNode)document.CreateNode(XmlNodeType.Element, "checkforupgrades", "");
+                XmlNode checkforupgradesnode = document.CreateNode(XmlNodeType.Element, "checkforupgrades", "");
                 root.AppendChild(checkforupgradesnode);
                 // Checking for upgrades starts on, stored as "1".
                 checkforupgradesnode.InnerText = "1";
@@ -69,20 +69,20 @@ namespace taskManDLL
 
                 XPathNavigator myXPathNavigator = myXmlDocument.CreateNavigator();
 
-                string elemnt = "";
+                string element = "";
                 // Each enum value must map to an element name; an unmapped value leaves the name
                 // empty and the query then selects nothing.
                 switch (elementName)
                 {
                     case SettingsSetElement.checkforupgrades:
-                        elemnt = "checkforupgrades";
+                        element = "checkforupgrades";
                         break;                    
                     default:
                         break;
                 }
 
                 //get the task according to name and set the value with proper method
-                XPathNodeIterator myXPathNodeIterator = myXPathNavigator.Select("/allsettings/" + elemnt);
+                XPathNodeIterator myXPathNodeIterator = myXPathNavigator.Select("/allsettings/" + element);
                 while (myXPathNodeIterator.MoveNext())
                 {
                     myXPathNodeIterator.Current.SetValue(value);                        
@@ -109,11 +109,11 @@ namespace taskManDLL
         //get the value of the specific task element by the name of task name
         public string getElement(SettingsSetElement elementName)
         {
-            string elemnt = "";
+            string element = "";
             switch (elementName)
             {
                 case SettingsSetElement.checkforupgrades:
-                    elemnt = "checkforupgrades";
+                    element = "checkforupgrades";
                     break;                
                 default:
                     break;
@@ -124,17 +124,17 @@ namespace taskManDLL
             myXmlDocument.Load(path);
             XPathNavigator myXPathNavigator = myXmlDocument.CreateNavigator();
 
-            XPathExpression acceptContentLanguageExpression = myXPathNavigator.Compile("/allsettings/" + elemnt);
-            XPathNodeIterator acceptContentLanguageNodeIter = myXPathNavigator.Select(acceptContentLanguageExpression);
+            XPathExpression expression = myXPathNavigator.Compile("/allsettings/" + element);
+            XPathNodeIterator iterator = myXPathNavigator.Select(expression);
                 
-            if (acceptContentLanguageNodeIter.MoveNext())
+            if (iterator.MoveNext())
             {
-                return acceptContentLanguageNodeIter.Current.Value ;
+                return iterator.Current.Value ;
             }
 
             // Thrown when the element is missing from the file, for example in a settings file
             // written before the element existed.
-            throw new Exception("No such task has been found"); ;
+            throw new Exception("No such task has been found");
             
         }
     }
