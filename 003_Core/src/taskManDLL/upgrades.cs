@@ -19,11 +19,11 @@ namespace taskManDLL
         /// The local file keeps one record per offer url, holding the tracking id and first-seen
         /// date; it is created with an empty root the first time.
         /// </summary>
-        public upgrades(string upgradeHTPPxml, int edition)
+        public upgrades(string upgradeHttpXml, int edition)
         {
             this.edition = edition;
             path = Application.StartupPath + @"\upgrades.xml";
-            upgradesXML = upgradeHTPPxml;
+            upgradesXML = upgradeHttpXml;
 
             if (!File.Exists(path))
             {
@@ -46,7 +46,7 @@ namespace taskManDLL
             try 
 	        {	        
                 XmlDocument document = new XmlDocument();
-                XmlNode root = (XmlNode)document.CreateNode(XmlNodeType.Element, "allupgrades", "");
+                XmlNode root = document.CreateNode(XmlNodeType.Element, "allupgrades", "");
                 document.AppendChild(root);
 
                 
@@ -116,7 +116,7 @@ namespace taskManDLL
                             // The start date is stored as an OLE Automation number, for example
                             // 45000.5 is noon on one day, and it must be written back in the same
                             // form to parse here.
-                            startDate = DateTime.FromOADate(double.Parse(upstartiterator.Current.Value.ToString()));
+                            startDate = DateTime.FromOADate(double.Parse(upstartiterator.Current.Value));
 
                             //to get the GUID
                             XPathExpression upguidexpression = upnavigator.Compile("/allupgrades/upgrade[url='" + url + "']/guid");
@@ -133,26 +133,26 @@ namespace taskManDLL
                         {
                             //if there is no such url => new and goto url
                             Guid guid = System.Guid.NewGuid();
-                            XmlElement rootmu = upgradesDoc.DocumentElement;
-                            XmlNode upgrade = (XmlNode)upgradesDoc.CreateNode(XmlNodeType.Element, "upgrade", "");
+                            XmlElement root = upgradesDoc.DocumentElement;
+                            XmlNode upgrade = upgradesDoc.CreateNode(XmlNodeType.Element, "upgrade", "");
 
-                            XmlNode upurl = (XmlNode)upgradesDoc.CreateNode(XmlNodeType.Element, "url", "");
+                            XmlNode upurl = upgradesDoc.CreateNode(XmlNodeType.Element, "url", "");
                             upurl.InnerText = url;
                             upgrade.AppendChild(upurl);
 
-                            XmlNode upguid = (XmlNode)upgradesDoc.CreateNode(XmlNodeType.Element, "guid", "");
+                            XmlNode upguid = upgradesDoc.CreateNode(XmlNodeType.Element, "guid", "");
                             // The "N" format gives 32 hex digits with no dashes, so the id goes
                             // into the query string without escaping.
                             upguid.InnerText = guid.ToString("N");
                             upgrade.AppendChild(upguid);
 
-                            XmlNode upstartdate = (XmlNode)upgradesDoc.CreateNode(XmlNodeType.Element, "startdate", "");
+                            XmlNode upstartdate = upgradesDoc.CreateNode(XmlNodeType.Element, "startdate", "");
                             // The number is written with the current culture, so a comma decimal
                             // separator can make the double.Parse above fail on a later run.
                             upstartdate.InnerText = DateTime.Now.ToOADate().ToString();
                             upgrade.AppendChild(upstartdate);
 
-                            rootmu.AppendChild(upgrade);
+                            root.AppendChild(upgrade);
 
                              
                             upgradesDoc.Save(path);
