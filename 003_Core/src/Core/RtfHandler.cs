@@ -30,7 +30,7 @@ namespace Core
 						// be in the memory stream.
 						streamWriter.Flush();
 
-						using (FileStream output = new FileStream(@path, FileMode.Create, FileAccess.Write))
+						using (FileStream output = new FileStream(path, FileMode.Create, FileAccess.Write))
 						{
 							using (CryptoStream csOutput = new CryptoStream(output, encrypt, CryptoStreamMode.Write))
 							{
@@ -78,20 +78,17 @@ namespace Core
 					fs.Close();
 				}
 
-				using (MemoryStream memoryStream = new MemoryStream())
+				// Open input file.
+				using (FileStream inputFile = new FileStream(path, FileMode.Open, FileAccess.Read))
 				{
-		            // Open input file.
-		            using (FileStream inputFile = new FileStream(@path, FileMode.Open, FileAccess.Read))
-		            {
-		                if (inputFile.Length > 0)
-		                {
-		                    using (CryptoStream cs = new CryptoStream(inputFile, decrypt, CryptoStreamMode.Read))
-		                    {
-								StreamReader sr = new StreamReader(cs);
-								return sr.ReadToEnd();
-		                    }
-		                }
-		            }
+					if (inputFile.Length > 0)
+					{
+						using (CryptoStream cs = new CryptoStream(inputFile, decrypt, CryptoStreamMode.Read))
+						{
+							StreamReader sr = new StreamReader(cs);
+							return sr.ReadToEnd();
+						}
+					}
 				}
 			}
 			catch (Exception e)
